@@ -67,7 +67,7 @@ internal sealed class RunLog : IDisposable
                 if (writer != null)
                 {
                     try { writer.WriteLine(entry); }
-                    catch (IOException ex) { writer = null; recent.AppendLine("Log write failed: " + ex.Message); }
+                    catch (IOException ex) { try { writer.Dispose(); } catch (IOException) { } writer = null; recent.AppendLine("Log write failed: " + ex.Message); }
                 }
             }
         }
