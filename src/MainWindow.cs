@@ -320,11 +320,11 @@ sealed class MainWindow : Form
             {
                 // Record recovery lists everything under "Recovered". Deep and named scans write
                 // into "files.*" folders, where report.xml is skipped.
-                bool direct2 = !named && !deep;
-                string[] folders = direct2 ? new[] { Path.Combine(job, "Recovered") } : Directory.GetDirectories(job, "files.*");
+                bool records = !named && !deep;
+                string[] folders = records ? new[] { Path.Combine(job, "Recovered") } : Directory.GetDirectories(job, "files.*");
                 foreach (string folder in folders)
                     foreach (string file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
-                        if (direct2 || !string.Equals(Path.GetFileName(file), "report.xml", StringComparison.OrdinalIgnoreCase))
+                        if (records || !string.Equals(Path.GetFileName(file), "report.xml", StringComparison.OrdinalIgnoreCase))
                         { total++; if (total <= 2000) results.Items.Add(file.Substring(job.Length + 1)); }
             }
             finally { results.EndUpdate(); }
