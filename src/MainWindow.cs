@@ -56,7 +56,7 @@ sealed class MainWindow : Form
         BrandHeader header = new BrandHeader();
         Button brand = ButtonFor("recoverydesk.example", () => OpenWebsite("https://recoverydesk.example"));
         brand.Location = new Point(18, 7);
-        brand.Font = new Font("Segoe UI", 14, System.Drawing.FontStyle.Bold);
+        brand.Font = new Font("Segoe UI", 14, FontStyle.Bold);
         brand.ForeColor = BrandHeader.Mint;
         brand.BackColor = BrandHeader.Night;
         brand.FlatAppearance.BorderSize = 0;
@@ -191,7 +191,7 @@ sealed class MainWindow : Form
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 
-    private static void StyleButton(Button b) { b.AutoSize = true; b.FlatStyle = FlatStyle.Flat; b.BackColor = System.Drawing.Color.White; b.ForeColor = BrandHeader.Ink; b.FlatAppearance.BorderColor = System.Drawing.Color.FromArgb(172, 189, 186); b.Padding = new Padding(6, 1, 6, 1); b.Cursor = Cursors.Hand; }
+    private static void StyleButton(Button b) { b.AutoSize = true; b.FlatStyle = FlatStyle.Flat; b.BackColor = Color.White; b.ForeColor = BrandHeader.Ink; b.FlatAppearance.BorderColor = Color.FromArgb(172, 189, 186); b.Padding = new Padding(6, 1, 6, 1); b.Cursor = Cursors.Hand; }
     /// <summary>
     /// Any exception from a button action is logged in full and its message shown in the status
     /// line. The validation in StartImage and StartScan relies on this by throwing IOException with
@@ -199,7 +199,7 @@ sealed class MainWindow : Form
     /// </summary>
     private Button ButtonFor(string title, Action action) { Button b = new Button { Text = title, AutoSize = true }; StyleButton(b); b.Click += delegate { try { action(); } catch (Exception e) { log.Write(e.ToString()); status.Text = e.Message; } }; return b; }
     private FlowLayoutPanel Row(params Control[] items) { FlowLayoutPanel p = new FlowLayoutPanel { AutoSize = true, WrapContents = false }; p.Controls.AddRange(items); controls.Controls.Add(p); return p; }
-    private void Heading(string title) { controls.Controls.Add(new Label { Text = title, AutoSize = true, Font = new Font(Font, System.Drawing.FontStyle.Bold), Margin = new Padding(3, 9, 3, 2) }); }
+    private void Heading(string title) { controls.Controls.Add(new Label { Text = title, AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(3, 9, 3, 2) }); }
 
     class Disk { public int Number; public string Label; public string DeviceId; public override string ToString() { return Label; } }
 
