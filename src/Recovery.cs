@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Management;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 internal sealed class RunLog : IDisposable
     {
